@@ -359,7 +359,7 @@ public sealed class LauncherBridge : IDisposable
                 UpdateProgress(isRunning: false, isLaunching: true, stage: "checking", message: "Проверка файлов сборки", operation: operationCts);
                 await _launcher.DownloadManifestAsync(gameDir, files, (_, _, _, _) => { }, ct,
                     whitelistFiles: whitelistFiles, whitelistFolders: whitelistFolders,
-                    progress: p =>
+                    onTransferProgress: p =>
                     {
                         UpdateProgress(
                             percent: p.TotalBytes > 0 && p.Stage == "modpack"
@@ -376,7 +376,7 @@ public sealed class LauncherBridge : IDisposable
                             stage: p.Stage,
                             message: p.Message,
                             operation: operationCts);
-                    }, repairOnly: request.RepairOnly);
+                    }, verifyAllFiles: request.RepairOnly);
 
                 ct.ThrowIfCancellationRequested();
                 if (request.RepairOnly)

@@ -314,7 +314,7 @@ internal class Program
 
         // Drops the port and IPv6 brackets, so "[::1]:5000" becomes "::1" and "localhost:8080"
         // becomes "localhost".
-        string name = host.Split(':', 2)[0].Trim().Trim('[', ']');
+        string name = (host.StartsWith('[') ? host.Split(']', 2)[0] : host.Split(':', 2)[0]).Trim().Trim('[', ']');
         return name == "127.0.0.1" || name == "localhost" || name == "::1";
     }
 

@@ -8,11 +8,11 @@ using fNbt;
 
 namespace Prilebex.Launcher.Bridge;
 
-public sealed record TextureResponse(bool Ok, string SkinUrl, object Data);
+public sealed record TextureResponse(bool Ok, string SkinUrl, object? Data = null);
 /// <summary>
 /// A kopeck is a hundredth of a ruble, so a balance of 12345 kopecks reads as 123.45 rubles.
 /// </summary>
-public sealed record AccountSummaryResponse(bool Ok, string Username, long BalanceKopecks, double BalanceRubles, string SkinUrl);
+public sealed record AccountSummaryResponse(bool Ok, string Username, long BalanceKopecks = 0, double BalanceRubles = 0, string? SkinUrl = null);
 public sealed record LaunchResponse(bool Ok, string Message);
 public sealed record GameLogsResponse(bool Ok, System.Collections.Generic.IReadOnlyList<string> Lines, bool IsRunning);
 /// <summary>

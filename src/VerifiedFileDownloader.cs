@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 
 namespace Prilebex.Launcher.Bridge;
 
-internal sealed class VerifiedFileDownloader
+internal sealed class VerifiedFileDownloader : IDisposable
 {
     internal const string PartialDirectory = ".prilebex-downloads";
 
@@ -15,6 +15,13 @@ internal sealed class VerifiedFileDownloader
     {
         this.http = http;
         this.stallTimeout = stallTimeout;
+    }
+
+    /// <summary>
+    /// The HttpClient belongs to the caller and stays open; nothing else is held.
+    /// </summary>
+    public void Dispose()
+    {
     }
 
     /// <summary>
