@@ -7,13 +7,10 @@ namespace Prilebex.Launcher.Bridge.Tests;
 [Collection("backend")]
 public class AccountJobsTests(BackendFixture backend)
 {
-    private async Task<BridgeProcess> SignedIn(string login = "demo", string password = "demo123", string? home = null)
+    private Task<BridgeProcess> SignedIn(string? home = null)
     {
         backend.Edit(_ => { });
-        var bridge = new BridgeProcess(backend.Url, home);
-        JsonNode answer = await bridge.Post("/api/auth/login", new { login, password, twoFactorCode = "" });
-        Assert.True((bool)answer["ok"]!, answer.ToJsonString());
-        return bridge;
+        return backend.SignIn(home);
     }
 
     [Fact]
@@ -116,8 +113,7 @@ public class AccountJobsTests(BackendFixture backend)
             Assert.Equal(backend.Url + "/skins/demo.png", (string)skin["skinUrl"]!);
         }
         backend.Edit(data => BackendFixture.User(data, "demo")["skin"] = "");
-        using var noSkin = new BridgeProcess(backend.Url);
-        await noSkin.Post("/api/auth/login", new { login = "demo", password = "demo123", twoFactorCode = "" });
+        using var noSkin = await backend.SignIn();
         Assert.False((bool)(await noSkin.Get("/api/textures/demo"))["ok"]!);
     }
 

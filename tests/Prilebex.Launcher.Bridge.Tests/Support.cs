@@ -58,7 +58,7 @@ internal static class Paths
 }
 
 /// <summary>The bridge as a user starts it: its own process, with its own storage folder.</summary>
-internal sealed class BridgeProcess : IDisposable
+public sealed class BridgeProcess : IDisposable
 {
     public const string Nonce = "test-nonce";
     private readonly Process _process;
@@ -154,6 +154,15 @@ public sealed class BackendFixture : IDisposable
         JsonNode data = JsonNode.Parse(Original)!;
         change(data);
         File.WriteAllText(DataFile, data.ToJsonString());
+    }
+
+    /// <summary>A bridge of its own, with the example's user signed in.</summary>
+    public async Task<BridgeProcess> SignIn(string? home = null)
+    {
+        var bridge = new BridgeProcess(Url, home);
+        JsonNode answer = await bridge.Post("/api/auth/login", new { login = "demo", password = "demo123", twoFactorCode = "" });
+        Assert.True((bool)answer["ok"]!, answer.ToJsonString());
+        return bridge;
     }
 
     public static JsonNode User(JsonNode data, string login) => data["users"]!.AsArray().First(u => (string)u!["login"]! == login)!;
