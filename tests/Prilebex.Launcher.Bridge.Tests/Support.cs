@@ -46,6 +46,24 @@ internal static class Paths
         }
     }
 
+    /// <summary>Starts dotnet with the arguments, drains its output, and waits until the address answers.</summary>
+    public static Process StartDotnet(string healthUrl, int seconds, IReadOnlyDictionary<string, string> environment, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string arg in args) start.ArgumentList.Add(arg);
+        foreach (var (name, value) in environment) start.Environment[name] = value;
+        Process process = Process.Start(start)!;
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        using var http = new HttpClient();
+        Eventually(async () =>
+        {
+            try { return (await http.GetAsync(healthUrl)).IsSuccessStatusCode; }
+            catch (HttpRequestException) { return false; }
+        }, seconds).GetAwaiter().GetResult();
+        return process;
+    }
+
     public static async Task Eventually(Func<Task<bool>> condition, int seconds = 30)
     {
         var clock = Stopwatch.StartNew();
@@ -68,23 +86,18 @@ public sealed class BridgeProcess : IDisposable
     {
         Home = home ?? Paths.NewTemp();
         int port = Paths.FreePort();
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Prilebex.Launcher.Bridge.dll"));
-        start.Environment["HOME"] = Home;
-        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
-        start.Environment["PRILEBEX_BACKEND_HOST"] = backendHost;
-        start.Environment["PRILEBEX_BRIDGE_PORT"] = port.ToString();
-        start.Environment["PRILEBEX_BRIDGE_NONCE"] = Nonce;
-        _process = Process.Start(start)!;
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
+        var environment = new Dictionary<string, string>
+        {
+            ["HOME"] = Home,
+            ["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config"),
+            ["PRILEBEX_BACKEND_HOST"] = backendHost,
+            ["PRILEBEX_BRIDGE_PORT"] = port.ToString(),
+            ["PRILEBEX_BRIDGE_NONCE"] = Nonce,
+        };
         _http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
         _http.DefaultRequestHeaders.Authorization = new("Bearer", Nonce);
-        Paths.Eventually(async () =>
-        {
-            try { return (await _http.GetAsync("/health")).IsSuccessStatusCode; }
-            catch (HttpRequestException) { return false; }
-        }).GetAwaiter().GetResult();
+        _process = Paths.StartDotnet($"{_http.BaseAddress}health", 30, environment,
+            Path.Combine(AppContext.BaseDirectory, "Prilebex.Launcher.Bridge.dll"));
     }
 
     public string Home { get; }
@@ -125,18 +138,8 @@ public sealed class BackendFixture : IDisposable
         Data = Paths.NewTemp();
         Paths.CopyDirectory(Path.Combine(Paths.Root, "stubs", "backend", "example"), Data);
         Url = $"http://127.0.0.1:{Paths.FreePort()}";
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (string arg in new[] { "run", "--project", Path.Combine(Paths.Root, "stubs", "backend"), "--", "--urls", Url, "--data", Data })
-            start.ArgumentList.Add(arg);
-        _process = Process.Start(start)!;
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        using var http = new HttpClient();
-        Paths.Eventually(async () =>
-        {
-            try { return (await http.GetAsync(Url + "/api/v1/health")).IsSuccessStatusCode; }
-            catch (HttpRequestException) { return false; }
-        }, 180).GetAwaiter().GetResult();
+        _process = Paths.StartDotnet(Url + "/api/v1/health", 180, new Dictionary<string, string>(),
+            "run", "--project", Path.Combine(Paths.Root, "stubs", "backend"), "--", "--urls", Url, "--data", Data);
         Original = File.ReadAllText(DataFile);
     }
 
