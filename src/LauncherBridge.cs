@@ -402,10 +402,16 @@ public sealed class LauncherBridge : IDisposable
                         // Много мелких файлов мода: считаем по объёму байт, иначе прогресс застревает.
                         var percent = totalBytes > 0 ? (int)(doneBytes * 100.0 / totalBytes)
                             : total > 0 ? (int)(done * 100.0 / total) : (int?)null;
-                        UpdateProgress(isRunning: null, isLaunching: true, percent: percent,
-                            stage: stage.Length > 0 ? stage : null, message: message.Length > 0 ? message : null, operation: operationCts,
-                            loadedFiles: total > 0 ? done : null, maxFiles: total > 0 ? total : null,
-                            downloadedBytesAbsolute: totalBytes > 0 ? doneBytes : null, totalBytes: totalBytes > 0 ? totalBytes : null);
+                        // Progress<T> reports later on the thread pool; one that lands after the game
+                        // started must not set the install stage again.
+                        lock (_sync)
+                        {
+                            if (_progress.IsRunning) return;
+                            UpdateProgress(isRunning: null, isLaunching: true, percent: percent,
+                                stage: stage.Length > 0 ? stage : null, message: message.Length > 0 ? message : null, operation: operationCts,
+                                loadedFiles: total > 0 ? done : null, maxFiles: total > 0 ? total : null,
+                                downloadedBytesAbsolute: totalBytes > 0 ? doneBytes : null, totalBytes: totalBytes > 0 ? totalBytes : null);
+                        }
                     }),
                     ct);
 

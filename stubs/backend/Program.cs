@@ -1,7 +1,8 @@
 // Stand-in for the real backend, a sign-in and distribution service that can't be had here. It serves
-// ../shared/backend-api.md from a data folder (--data): backend.json with the users and profiles, and
-// profiles/<name>/ with each profile's files. Both are read on each request, so an edit shows at once.
-// Tokens are handed out at sign-in and kept in memory until the stand-in stops.
+// the /api/v1 routes that the bridge's PrilebexApiClient calls, from a data folder (--data): backend.json
+// with the users and profiles, and profiles/<name>/ with each profile's files. Both are read on each
+// request, so an edit shows at once. Tokens are handed out at sign-in and kept in memory until the
+// stand-in stops.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;

@@ -27,7 +27,7 @@ public class LaunchJobsTests(BackendFixture backend)
     [Fact]
     public async Task Launch_syncs_the_files_writes_servers_and_branding_and_runs_the_game()
     {
-        using var bridge = await SignedIn("-Dstandin.seconds=1");
+        using var bridge = await SignedIn("-Dstandin.seconds=3");
         string game = bridge.GameDir("Demo");
 
         await Launch(bridge);
@@ -49,6 +49,11 @@ public class LaunchJobsTests(BackendFixture backend)
         try
         {
             await Launch(bridge);
+            await bridge.WaitProgress(p => Is(p, "running"));
+            // A late install report must not take the progress back to loading while the game runs.
+            await Task.Delay(500);
+            JsonNode running = await bridge.Get("/api/progress");
+            Assert.True(Is(running, "running") && !(bool)running["isLaunching"]!, running.ToJsonString());
             await bridge.WaitProgress(p => Is(p, "idle") && (string)p["message"]! == "Готов");
             Assert.EndsWith("v2", File.ReadAllText(Path.Combine(game, "mods", "required-mod.jar")));
             Assert.Equal(untouched, File.GetLastWriteTimeUtc(optional));
