@@ -93,6 +93,9 @@ public sealed class BridgeProcess : IDisposable
             ["PRILEBEX_BACKEND_HOST"] = backendHost,
             ["PRILEBEX_BRIDGE_PORT"] = port.ToString(),
             ["PRILEBEX_BRIDGE_NONCE"] = Nonce,
+            // One thread pool worker, as on a busy machine: CmlLib's Progress<T> reports then
+            // run after the launch has gone on, which the launch test needs to see a late one.
+            ["DOTNET_PROCESSOR_COUNT"] = "1",
         };
         _http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
         _http.DefaultRequestHeaders.Authorization = new("Bearer", Nonce);
