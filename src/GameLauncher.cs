@@ -690,6 +690,7 @@ public sealed class GameLauncher
         {
             if (servers is null || servers.Count == 0) return;
             var list = new fNbt.NbtList("servers", fNbt.NbtTagType.Compound);
+            var ips = new HashSet<string>();
             foreach (var s in servers)
             {
                 if (string.IsNullOrWhiteSpace(s.Ip)) continue;
@@ -700,15 +701,24 @@ public sealed class GameLauncher
                 entry.Add(new fNbt.NbtString("name", string.IsNullOrWhiteSpace(s.Name) ? "Server" : s.Name));
                 entry.Add(new fNbt.NbtString("ip", ip));
                 list.Add(entry);
+                ips.Add(ip);
             }
             // With no usable entry the existing servers.dat is left untouched rather than
             // overwritten with an empty list.
             if (list.Count == 0) return;
 
+            // The servers the user added in game follow the profile's; a saved entry with a profile
+            // server's address is that server's entry from an earlier launch and is replaced.
+            string path = Path.Combine(gameDir, "servers.dat");
+            if (File.Exists(path) && new fNbt.NbtFile(path).RootTag.Get<fNbt.NbtList>("servers") is { } saved)
+                foreach (fNbt.NbtCompound entry in saved)
+                    if (!ips.Contains(entry.Get<fNbt.NbtString>("ip")?.Value ?? ""))
+                        list.Add(new fNbt.NbtCompound(entry));
+
             var root = new fNbt.NbtCompound("");
             root.Add(list);
             Directory.CreateDirectory(gameDir);
-            new fNbt.NbtFile(root).SaveToFile(Path.Combine(gameDir, "servers.dat"), fNbt.NbtCompression.None);
+            new fNbt.NbtFile(root).SaveToFile(path, fNbt.NbtCompression.None);
         }
         catch (Exception ex)
         {

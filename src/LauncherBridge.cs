@@ -348,6 +348,7 @@ public sealed class LauncherBridge : IDisposable
         var whitelistFiles = info.WhiteListFiles;
         var whitelistFolders = info.WhiteListFolders;
         var userName = user.Name;
+        var launchStartedUtc = DateTime.UtcNow;
 
         // Everything below runs detached, so LaunchAsync returns as soon as preparation succeeds;
         // results reach the window only through progress polling.
@@ -394,7 +395,7 @@ public sealed class LauncherBridge : IDisposable
                     ? (servers?.FirstOrDefault(s => s.IsDefault && !string.IsNullOrWhiteSpace(s.Ip))
                         ?? servers?.FirstOrDefault(s => !string.IsNullOrWhiteSpace(s.Ip)))
                     : null;
-                var process = await _launcher.BuildProcessAsync(gameDir, gameVersion, modLoaderType, loaderVersion, launchVersion, session, ram,
+                using var process = await _launcher.BuildProcessAsync(gameDir, gameVersion, modLoaderType, loaderVersion, launchVersion, session, ram,
                     settings.FullScreen, settings.GameWidth, settings.GameHeight, jvm, gameArgs,
                     serverToJoin?.Ip, serverToJoin?.Port ?? 0,
                     new GameLauncher.InstallProgress((stage, message, done, total, doneBytes, totalBytes) =>
@@ -474,9 +475,9 @@ public sealed class LauncherBridge : IDisposable
             }
             catch (Exception ex)
             {
-                // No start time is known on this path, so reports from the last ten minutes are
+                // The game may not have started on this path, so reports since the launch began are
                 // considered.
-                var reportFile = FindCrashFile(gameDir, DateTime.UtcNow.AddMinutes(-10));
+                var reportFile = FindCrashFile(gameDir, launchStartedUtc);
                 UpdateProgress(isRunning: false, isLaunching: false, resetBytes: true, stage: "error",
                     message: ex.Message, errorFile: reportFile, operation: operationCts);
             }
@@ -889,7 +890,7 @@ public sealed class LauncherBridge : IDisposable
         }
         catch { }
         var latest = Path.Combine(gameDir, "logs", "latest.log");
-        return File.Exists(latest) ? latest : "";
+        return File.Exists(latest) && File.GetLastWriteTimeUtc(latest) >= startedUtc.AddSeconds(-5) ? latest : "";
     }
 
     public void Dispose()

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -24,18 +25,29 @@ public class LaunchJobsTests(BackendFixture backend)
 
     private string BackendFile(string relative) => Path.Combine(backend.Data, "profiles", "Demo", relative);
 
+    // servers.dat as the game keeps it: a root compound with the list "servers" of server compounds.
+    private static byte[] ServersDat(params string[] entries) =>
+        Encoding.Latin1.GetBytes($"\n\0\0\t\0\u0007servers\n\0\0\0{(char)entries.Length}{string.Concat(entries)}\0");
+
+    private const string ProfileServer = "\b\0\u0004name\0\u000dPrilebex Demo\b\0\u0002ip\0\u0009localhost\0";
+
+    private const string OwnServer = "\b\0\u0004name\0\u0002Me\b\0\u0002ip\0\u0008own.host\u0001\0\u000eacceptTextures\u0001\0";
+
     [Fact]
     public async Task Launch_syncs_the_files_writes_servers_and_branding_and_runs_the_game()
     {
         using var bridge = await SignedIn("-Dstandin.seconds=3");
         string game = bridge.GameDir("Demo");
+        string servers = Path.Combine(game, "servers.dat");
+        Directory.CreateDirectory(game);
+        File.WriteAllBytes(servers, ServersDat(OwnServer));
 
         await Launch(bridge);
         await bridge.WaitProgress(p => Is(p, "running"));
         await bridge.WaitProgress(p => Is(p, "idle") && (string)p["message"]! == "Готов");
 
         Assert.Equal(File.ReadAllText(BackendFile("mods/required-mod.jar")), File.ReadAllText(Path.Combine(game, "mods", "required-mod.jar")));
-        Assert.True(File.Exists(Path.Combine(game, "servers.dat")));
+        Assert.Equal(ServersDat(ProfileServer, OwnServer), File.ReadAllBytes(servers));
         Assert.True(File.Exists(Path.Combine(game, "resourcepacks", "prilebex-branding.zip")));
         Assert.Contains("resourcePacks:[\"file/prilebex-branding.zip\"]", File.ReadAllLines(Path.Combine(game, "options.txt")));
         string log = string.Join("\n", (await bridge.Get("/api/logs"))["lines"]!.AsArray().Select(l => (string)l!));
@@ -56,6 +68,7 @@ public class LaunchJobsTests(BackendFixture backend)
             Assert.True(Is(running, "running") && !(bool)running["isLaunching"]!, running.ToJsonString());
             await bridge.WaitProgress(p => Is(p, "idle") && (string)p["message"]! == "Готов");
             Assert.EndsWith("v2", File.ReadAllText(Path.Combine(game, "mods", "required-mod.jar")));
+            Assert.Equal(ServersDat(ProfileServer, OwnServer), File.ReadAllBytes(servers));
             Assert.Equal(untouched, File.GetLastWriteTimeUtc(optional));
         }
         finally
