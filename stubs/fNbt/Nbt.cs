@@ -100,12 +100,11 @@ public sealed class NbtCompound : NbtTag
 
 public sealed class NbtList : NbtTag, IEnumerable<NbtTag>
 {
-    private readonly NbtTagType _listType;
     private readonly List<NbtTag> _tags = new();
 
-    public NbtList(string name, NbtTagType listType) : base(name) => _listType = listType;
+    public NbtList(string name, NbtTagType listType) : base(name) => ListType = listType;
 
-    internal NbtTagType ListType => _listType;
+    internal NbtTagType ListType { get; }
 
     internal override NbtTagType TagType => NbtTagType.List;
 
@@ -120,7 +119,7 @@ public sealed class NbtList : NbtTag, IEnumerable<NbtTag>
     // List elements carry no type byte and no name of their own.
     internal override void WritePayload(Stream output)
     {
-        output.WriteByte((byte)_listType);
+        output.WriteByte((byte)ListType);
         Span<byte> count = stackalloc byte[4];
         BinaryPrimitives.WriteInt32BigEndian(count, _tags.Count);
         output.Write(count);
@@ -136,7 +135,7 @@ public sealed class NbtFile
     public NbtFile(string path)
     {
         var reader = new NbtReader(File.ReadAllBytes(path));
-        var type = (NbtTagType)reader.Take(1)[0];
+        var type = reader.ReadType();
         RootTag = type == NbtTagType.Compound
             ? (NbtCompound)reader.ReadPayload(type, reader.ReadString())
             : throw new InvalidDataException($"{path} does not start with a compound tag.");
@@ -162,6 +161,8 @@ internal sealed class NbtReader(byte[] data)
         return data[(_position - count).._position];
     }
 
+    public NbtTagType ReadType() => (NbtTagType)Take(1)[0];
+
     private int ReadInt() => BinaryPrimitives.ReadInt32BigEndian(Take(4));
 
     public string ReadString() => Encoding.UTF8.GetString(Take(BinaryPrimitives.ReadUInt16BigEndian(Take(2))));
@@ -174,12 +175,12 @@ internal sealed class NbtReader(byte[] data)
             case 8:
                 return new NbtString(name, ReadString());
             case 9:
-                var list = new NbtList(name ?? "", (NbtTagType)Take(1)[0]);
+                var list = new NbtList(name ?? "", ReadType());
                 for (int i = ReadInt(); i > 0; i--) list.Add(ReadPayload(list.ListType, null));
                 return list;
             case 10:
                 var compound = new NbtCompound(name);
-                for (var child = (NbtTagType)Take(1)[0]; child != NbtTagType.End; child = (NbtTagType)Take(1)[0])
+                for (var child = ReadType(); child != NbtTagType.End; child = ReadType())
                     compound.Add(ReadPayload(child, ReadString()));
                 return compound;
             // Byte, short, int, long, float, double; then byte, int and long arrays.
