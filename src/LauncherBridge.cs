@@ -877,20 +877,21 @@ public sealed class LauncherBridge : IDisposable
     // Пустая строка, если ничего подходящего.
     private static string FindCrashFile(string gameDir, DateTime startedUtc)
     {
+        var since = startedUtc.AddSeconds(-5);
         try
         {
             var crashDir = Path.Combine(gameDir, "crash-reports");
             if (Directory.Exists(crashDir))
             {
                 var f = new DirectoryInfo(crashDir).GetFiles("*.txt")
-                    .Where(f => f.LastWriteTimeUtc >= startedUtc.AddSeconds(-5))
+                    .Where(f => f.LastWriteTimeUtc >= since)
                     .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault();
                 if (f != null) return f.FullName;
             }
         }
         catch { }
         var latest = Path.Combine(gameDir, "logs", "latest.log");
-        return File.Exists(latest) && File.GetLastWriteTimeUtc(latest) >= startedUtc.AddSeconds(-5) ? latest : "";
+        return File.Exists(latest) && File.GetLastWriteTimeUtc(latest) >= since ? latest : "";
     }
 
     public void Dispose()
