@@ -1,11 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Collections.Generic;
-using CmlLib.Core;
-using CmlLib.Core.Auth;
-using CmlLib.Core.Installers;
-using fNbt;
-
 namespace Prilebex.Launcher.Bridge;
 
 public sealed record TextureResponse(bool Ok, string SkinUrl, object? Data = null);
@@ -14,7 +6,7 @@ public sealed record TextureResponse(bool Ok, string SkinUrl, object? Data = nul
 /// </summary>
 public sealed record AccountSummaryResponse(bool Ok, string Username, long BalanceKopecks = 0, double BalanceRubles = 0, string? SkinUrl = null);
 public sealed record LaunchResponse(bool Ok, string Message);
-public sealed record GameLogsResponse(bool Ok, System.Collections.Generic.IReadOnlyList<string> Lines, bool IsRunning);
+public sealed record GameLogsResponse(bool Ok, IReadOnlyList<string> Lines, bool IsRunning);
 /// <summary>
 /// Fields after Message have defaults, so a progress value can be built from the first seven alone;
 /// Stage then reads "idle" and the later counts read zero.
