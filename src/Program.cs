@@ -245,17 +245,17 @@ internal class Program
         if (method == "GET" && path.StartsWith("/api/textures/", StringComparison.OrdinalIgnoreCase))
         {
             string suffix = path.Substring("/api/textures/".Length);
-            // The rest of the path is percent-decoded and passed on as a directory name, so
+            // The rest of the path is percent-decoded and passed on as one name, so
             // slashes encoded in it survive as one segment.
-            string minecraftDir = Uri.UnescapeDataString(suffix);
-            return await bridge.GetTextureAsync(minecraftDir);
+            string userName = Uri.UnescapeDataString(suffix);
+            return await bridge.GetTextureAsync(userName);
         }
 
         if (method == "GET" && path.StartsWith("/api/mods/", StringComparison.OrdinalIgnoreCase))
         {
             string suffix = path.Substring("/api/mods/".Length);
-            string minecraftDir = Uri.UnescapeDataString(suffix);
-            return await bridge.GetModsAsync(minecraftDir);
+            string profileName = Uri.UnescapeDataString(suffix);
+            return await bridge.GetModsAsync(profileName);
         }
 
         return null;
