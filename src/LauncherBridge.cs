@@ -706,8 +706,7 @@ public sealed class LauncherBridge : IDisposable
             || profileName.EndsWith('.') || profileName.EndsWith(' '))
             throw new InvalidOperationException("Недопустимое имя профиля");
 
-        var dataRoot = ResolveContainedPath(_settings.InstallationDirectory, Path.Combine("game data", profileName));
-        return dataRoot;
+        return ResolveContainedPath(_settings.InstallationDirectory, Path.Combine("game data", profileName));
     }
 
     private static string ResolveContainedPath(string root, string relative)

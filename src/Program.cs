@@ -420,7 +420,7 @@ internal class Program
         return new MiniRequest(
             requestLine[0].ToUpperInvariant(),
             path,
-            Encoding.UTF8.GetString(body.ToArray(), 0, (int)body.Length),
+            Encoding.UTF8.GetString(body.ToArray()),
             headers);
     }
 
