@@ -193,7 +193,7 @@ public sealed class GameLauncher
                 // The reserved path would make file-to-directory conflicts capable of
                 // removing the only verified copy of a downloaded file. Reject such a
                 // manifest instead of either overwriting it or silently skipping it.
-                if (relative.Split('/')[0].Equals(".prilebex-downloads", StringComparison.OrdinalIgnoreCase) ||
+                if (relative.Split('/')[0].Equals(VerifiedFileDownloader.PartialDirectory, StringComparison.OrdinalIgnoreCase) ||
                     relative.Equals(".prilebex-hashcache.json", StringComparison.OrdinalIgnoreCase))
                     throw new IOException("Манифест использует служебный путь загрузчика.");
                 ContainedGamePath.Ensure(root, target);
@@ -372,7 +372,7 @@ public sealed class GameLauncher
                     string relative = NormalizeRel(Path.GetRelativePath(root, path));
                     // The downloader's own working folder is skipped even inside a managed
                     // directory, so in-progress partial files survive pruning.
-                    if (relative.Split('/')[0].Equals(".prilebex-downloads", StringComparison.OrdinalIgnoreCase))
+                    if (relative.Split('/')[0].Equals(VerifiedFileDownloader.PartialDirectory, StringComparison.OrdinalIgnoreCase))
                         continue;
                     if (IsWhitelisted(relative, whitelistFiles, whitelistFolders)) continue;
                     // Directories are descended into but never deleted, so empty folders remain
