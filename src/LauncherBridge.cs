@@ -848,8 +848,8 @@ public sealed class LauncherBridge : IDisposable
         {
             // Progress updates tagged with an operation are dropped once that operation's token
             // source is no longer the current _launchCts, so a late callback from a cancelled or
-            // superseded launch cannot overwrite the state of a newer one. Untagged calls
-            // (heartbeat-free paths, adoption) always apply.
+            // superseded launch cannot overwrite the state of a newer one. Untagged calls, those
+            // for an adopted game, always apply.
             if (operation != null && !ReferenceEquals(_launchCts, operation)) return;
             _progress = _progress with
             {
